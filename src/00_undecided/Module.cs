@@ -760,6 +760,7 @@ internal partial class Module
         }
         short index = Module.FindFreeUnit(engine, level);
         nint unit = (nint)engine + 16988 + level * 34000 + index * 68;
+        *(short*)unit = b_paturn;
         *(short*)(unit + 12) = x1;
         *(short*)(unit + 20) = y1;
         *(short*)(unit + 52) = a1;
