@@ -202,6 +202,13 @@ public unsafe class EngineTests
         Assert.Equal(Red, PenColour(engine, 0));
         Assert.Equal(0x007F80u, PenColour(engine, 1));
         Assert.Equal(Green, PenColour(engine, 2));
+
+        // Width 0 is the one-pixel pen: its slots stay taken.
+        Assert.Equal(3, Module.CreatePenGradient(engine, 1, 0, 0, Red, 0));
+        Assert.Equal(4, Module.CreatePenGradient(engine, 2, 0, 0, Green, Red));
+        Module.SetPenGradient(engine, 6, 1, Green, 0, Green, 0);
+        Assert.Equal(7, Module.CreatePenGradient(engine, 1, 0, 0, Green, 0));
+        Assert.Equal(Red, PenColour(engine, 3));
     }
 
     [Fact]

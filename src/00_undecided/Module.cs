@@ -264,7 +264,7 @@ internal partial class Module
         if (count == 1)
         {
             *(int*)((nint)engine + 2636 + first * 8) = (int)Module.CreatePen(0, size_1, (uint)(byte)red1 | (uint)(byte)green1 << 8 | (uint)(byte)blue1 << 16);
-            *(sbyte*)((nint)engine + 2636 + first * 8 + 4) = (sbyte)size_1;
+            *(sbyte*)((nint)engine + 2636 + first * 8 + 4) = (sbyte)System.Math.Max(size_1, 1);
             result = (short)first;
         }
         else
@@ -272,7 +272,7 @@ internal partial class Module
             for (int step = 0; step < count; step++)
             {
                 *(int*)((nint)engine + 2636 + (step + first) * 8) = (int)Module.CreatePen(0, size_1 + (size_2 - size_1) * step / (count - 1), (uint)(byte)(red1 + (red2 - red1) * step / (count - 1)) | (uint)(byte)(green1 + (green2 - green1) * step / (count - 1)) << 8 | (uint)(byte)(blue1 + (blue2 - blue1) * step / (count - 1)) << 16);
-                *(sbyte*)((nint)engine + 2636 + (step + first) * 8 + 4) = (sbyte)(size_1 + (size_2 - size_1) * step / count);
+                *(sbyte*)((nint)engine + 2636 + (step + first) * 8 + 4) = (sbyte)System.Math.Max(size_1 + (size_2 - size_1) * step / count, 1);
             }
             result = (short)first;
         }
@@ -895,14 +895,14 @@ internal partial class Module
         if (count == 1)
         {
             *(int*)((nint)engine + 2636 + first * 8) = (int)Module.CreatePen(0, size_1, (uint)(byte)red1 | (uint)(byte)green1 << 8 | (uint)(byte)blue1 << 16);
-            *(sbyte*)((nint)engine + 2636 + first * 8 + 4) = (sbyte)size_1;
+            *(sbyte*)((nint)engine + 2636 + first * 8 + 4) = (sbyte)System.Math.Max(size_1, 1);
         }
         else
         {
             for (int step = 0; step < count; step++)
             {
                 *(int*)((nint)engine + 2636 + (step + first) * 8) = (int)Module.CreatePen(0, size_1 + (size_2 - size_1) * step / (count - 1), (uint)(byte)(red1 + (red2 - red1) * step / (count - 1)) | (uint)(byte)(green1 + (green2 - green1) * step / (count - 1)) << 8 | (uint)(byte)(blue1 + (blue2 - blue1) * step / (count - 1)) << 16);
-                *(sbyte*)((nint)engine + 2636 + (step + first) * 8 + 4) = (sbyte)(size_1 + (size_2 - size_1) * step / count);
+                *(sbyte*)((nint)engine + 2636 + (step + first) * 8 + 4) = (sbyte)System.Math.Max(size_1 + (size_2 - size_1) * step / count, 1);
             }
         }
     }
