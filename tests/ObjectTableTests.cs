@@ -59,6 +59,8 @@ public unsafe class ObjectTableTests
             Assert.Equal(100 - step * 10, *(short*)(Entry(objects, 2 + step) + 2));
             Assert.Equal(step * 32, *(short*)(Entry(objects, 2 + step) + 4));
         }
+        Module.SetObjectRange(objects, 9, 9, 5, 40, 7, 60, 3, 128);
+        Assert.Equal(new short[] { 5, 7, 3 }, new[] { *(short*)Entry(objects, 9), *(short*)(Entry(objects, 9) + 2), *(short*)(Entry(objects, 9) + 4) });
     }
 
     [Fact]

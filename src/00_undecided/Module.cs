@@ -1002,9 +1002,10 @@ internal partial class Module
     public static unsafe void SetObjectRange(Cf_industry* objects, short nom1, short nom2, short sx1, short sx2, short sy1, short sy2, short sa1, short sa2)
     {
         short span = (short)(nom2 - nom1);
+        int parts = span > 0 ? span : 1;
         for (short step = 0; step <= span; step++)
         {
-            Module.fb(objects, (short)(nom1 + step), (short)((sx2 - sx1) * step / span + sx1), (short)((sy2 - sy1) * step / span + sy1), (short)((sa2 - sa1) * step / span + sa1));
+            Module.fb(objects, (short)(nom1 + step), (short)((sx2 - sx1) * step / parts + sx1), (short)((sy2 - sy1) * step / parts + sy1), (short)((sa2 - sa1) * step / parts + sa1));
         }
     }
 
