@@ -26,7 +26,7 @@ public unsafe class ProgramTests
         int result = -1;
         Thread program = new Thread(() => result = Module.Main());
         program.Start();
-        Assert.True(Within(10000, () => Application.OpenForms.Count > 0));
+        Assert.True(Within(10000, () => Module.hdc != null && Application.OpenForms.Count > 0));
         Form form = Application.OpenForms[0];
         uint Window(int x, int y) => (uint)form.Invoke(new Func<uint>(() => TestSupport.Pixel(Module.hdc, x, y)));
 
