@@ -23,12 +23,12 @@ internal partial class Module
         return objects;
     }
 
-    public static unsafe int du(Ce_industry* engine, tagRECT a, tagRECT b)
+    public static unsafe int RectsOverlap(Ce_industry* engine, tagRECT a, tagRECT b)
     {
         return a.left < b.right && b.left < a.right && a.top < b.bottom && b.top < a.bottom ? 1 : 0;
     }
 
-    public static unsafe void em(Ce_industry* engine, int level)
+    public static unsafe void AddUnitFromTemplate(Ce_industry* engine, int level)
     {
         nint unit = (nint)engine + 16988 + level * 34000 + Module.FindFreeUnit(engine, (short)level) * 68;
         *(Ce_industry.Cunit*)unit = *(Ce_industry.Cunit*)((nint)engine + 264176);
@@ -36,7 +36,7 @@ internal partial class Module
         *(int*)(unit + 8) = *(int*)(unit + 4) + *(int*)((nint)engine + 264180);
     }
 
-    public static unsafe void fb(Cf_industry* objects, short nom, short x, short y, short a)
+    public static unsafe void SetObject(Cf_industry* objects, short nom, short x, short y, short a)
     {
         nint entry = (nint)objects + 1584 + nom * 164;
         *(short*)entry = x;
@@ -55,7 +55,7 @@ internal partial class Module
         return *(float*)((nint)engine + 7164 + ((angle + 128) & 511) * 4);
     }
 
-    public static unsafe void dl(Ce_industry* engine, HDC__** hdc, Ce_industry.Cunit* z_unit)
+    public static unsafe void DrawUnit(Ce_industry* engine, HDC__** hdc, Ce_industry.Cunit* z_unit)
     {
         nint unit = (nint)z_unit;
         short c = *(short*)((nint)engine + 267076);

@@ -27,7 +27,7 @@ internal partial class Module
         Module.ClearAllUnits(Module.e_industry);
     }
 
-    public static partial void go()
+    public static partial void game_update()
     {
         unsafe
         {
@@ -36,7 +36,7 @@ internal partial class Module
         Module.timecounter = Module.timecounter + 1;
     }
 
-    public static partial void gp()
+    public static partial void game_paint()
     {
         unsafe
         {
@@ -59,8 +59,8 @@ internal partial class Module
                 if (Module.GetTickCount() - Module.lasttime >= 16)
                 {
                     Module.lasttime = Module.GetTickCount();
-                    Module.go();
-                    Module.gp();
+                    Module.game_update();
+                    Module.game_paint();
                 }
                 return 0;
             case 2:

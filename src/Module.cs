@@ -162,11 +162,11 @@ internal partial class Module
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial void go();
+    public static partial void game_update();
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial void gp();
+    public static partial void game_paint();
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -367,7 +367,7 @@ internal partial class Module
                     {
                         *(short*)((nint)engine + 267076) = (short)(*(int*)(unit + 8) - *(int*)((nint)engine + 267024 + level * 4));
                         *(short*)((nint)engine + 267078) = (short)(*(int*)(unit + 8) - *(int*)(unit + 4));
-                        Module.dl(engine, hdc, (Ce_industry.Cunit*)unit);
+                        Module.DrawUnit(engine, hdc, (Ce_industry.Cunit*)unit);
                     }
                 }
             }
@@ -383,7 +383,7 @@ internal partial class Module
                         {
                             *(short*)((nint)engine + 267076) = (short)(*(int*)(unit + 8) - *(int*)((nint)engine + 267024 + level * 4));
                             *(short*)((nint)engine + 267078) = (short)(*(int*)(unit + 8) - *(int*)(unit + 4));
-                            Module.dl(engine, hdc, (Ce_industry.Cunit*)unit);
+                            Module.DrawUnit(engine, hdc, (Ce_industry.Cunit*)unit);
                         }
                     }
                     *(short*)((nint)engine + 286) = (short)(*(short*)((nint)engine + 286) + 1);
@@ -470,18 +470,18 @@ internal partial class Module
         return first;
     }
 
-    public static unsafe void SelectColorPattern(Ce_industry* engine, HDC__** hdc, short c_p, short c, short mc, short zzzzz)
+    public static unsafe void SelectColorPattern(Ce_industry* engine, HDC__** hdc, short c_p, short c, short mc, short pass)
     {
         nint pattern = (nint)engine + 254988 + c_p * 16;
         if (*(short*)pattern == 0)
         {
             Module.SelectObject(*hdc, Module.GetStockObject(5));
-            Module.SelectObject(*hdc, (void*)*(int*)((nint)engine + 2636 + (*(short*)(pattern + 2) + zzzzz + (int)(*(short*)(pattern + 6) * *(float*)((nint)engine + 267072)) * *(short*)(pattern + 4)) * 8));
+            Module.SelectObject(*hdc, (void*)*(int*)((nint)engine + 2636 + (*(short*)(pattern + 2) + pass + (int)(*(short*)(pattern + 6) * *(float*)((nint)engine + 267072)) * *(short*)(pattern + 4)) * 8));
         }
         else
         {
             Module.SelectObject(*hdc, Module.GetStockObject(8));
-            Module.SelectObject(*hdc, (void*)*(int*)((nint)engine + 308 + (*(short*)(pattern + 2) + zzzzz + (int)(*(short*)(pattern + 6) * *(float*)((nint)engine + 267072)) * *(short*)(pattern + 4)) * 8));
+            Module.SelectObject(*hdc, (void*)*(int*)((nint)engine + 308 + (*(short*)(pattern + 2) + pass + (int)(*(short*)(pattern + 6) * *(float*)((nint)engine + 267072)) * *(short*)(pattern + 4)) * 8));
         }
     }
 
@@ -855,7 +855,7 @@ internal partial class Module
             *(int*)((nint)engine + 264184) = *(int*)(preset + 8) + Module.rand() % (*(int*)(preset + 144) + 1) + *(int*)(preset + 76) * unit / units;
             *(short*)((nint)engine + 264236) = (short)(*(short*)(preset + 60) + Module.rand() % (*(short*)(preset + 196) + 1) + *(short*)(preset + 128) * unit / units);
             *(short*)((nint)engine + 264238) = (short)(*(short*)(preset + 62) + Module.rand() % (*(short*)(preset + 198) + 1) + *(short*)(preset + 130) * unit / units);
-            Module.em(engine, create_level);
+            Module.AddUnitFromTemplate(engine, create_level);
         }
     }
 
@@ -954,7 +954,7 @@ internal partial class Module
 
     public static unsafe void BlendOverlay(Ce_industry* engine, HDC__** hdc, short alpha_p)
     {
-        if (Module.du(engine, *(tagRECT*)((nint)engine + 266284), *(tagRECT*)((nint)engine + 288)) == 0)
+        if (Module.RectsOverlap(engine, *(tagRECT*)((nint)engine + 266284), *(tagRECT*)((nint)engine + 288)) == 0)
         {
             return;
         }
@@ -1005,7 +1005,7 @@ internal partial class Module
         int parts = span > 0 ? span : 1;
         for (short step = 0; step <= span; step++)
         {
-            Module.fb(objects, (short)(nom1 + step), (short)((sx2 - sx1) * step / parts + sx1), (short)((sy2 - sy1) * step / parts + sy1), (short)((sa2 - sa1) * step / parts + sa1));
+            Module.SetObject(objects, (short)(nom1 + step), (short)((sx2 - sx1) * step / parts + sx1), (short)((sy2 - sy1) * step / parts + sy1), (short)((sa2 - sa1) * step / parts + sa1));
         }
     }
 
@@ -1096,10 +1096,10 @@ internal partial class Module
         return result;
     }
 
-    public static unsafe void AttachObjectDirtyMap(Cf_industry* objects, Cj_industry* j_indus)
+    public static unsafe void AttachObjectDirtyMap(Cf_industry* objects, Cj_industry* j_industry)
     {
         *(sbyte*)((nint)objects + 43572) = 1;
-        *(int*)((nint)objects + 43568) = (int)j_indus;
+        *(int*)((nint)objects + 43568) = (int)j_industry;
     }
 
     public static unsafe void SetObjectBufferDC(Cf_industry* objects, HDC__** buffer_dc)
