@@ -10,119 +10,119 @@ internal partial class Module
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial HBRUSH__* CreateSolidBrush(uint p0);
+    public static unsafe partial HBRUSH__* CreateSolidBrush(uint color);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial double sin(double p0);
+    public static partial double sin(double _X);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial double cos(double p0);
+    public static partial double cos(double _X);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial double tan(double p0);
+    public static partial double tan(double _X);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial HPEN__* CreatePen(int p0, int p1, uint p2);
+    public static unsafe partial HPEN__* CreatePen(int iStyle, int cWidth, uint color);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial double fabs(double p0);
+    public static partial double fabs(double _X);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial int abs(int p0);
+    public static partial int abs(int _X);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AlphaBlend(HDC__* p0, int p1, int p2, int p3, int p4, HDC__* p5, int p6, int p7, int p8, int p9, _BLENDFUNCTION p10);
+    public static extern unsafe int AlphaBlend(HDC__* hdcDest, int xoriginDest, int yoriginDest, int wDest, int hDest, HDC__* hdcSrc, int xoriginSrc, int yoriginSrc, int wSrc, int hSrc, _BLENDFUNCTION ftn);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int Rectangle(HDC__* p0, int p1, int p2, int p3, int p4);
+    public static unsafe partial int Rectangle(HDC__* hdc, int left, int top, int right, int bottom);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int LineTo(HDC__* p0, int p1, int p2);
+    public static unsafe partial int LineTo(HDC__* hdc, int x, int y);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int MoveToEx(HDC__* p0, int p1, int p2, tagPOINT* p3);
+    public static unsafe partial int MoveToEx(HDC__* hdc, int x, int y, tagPOINT* lppt);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int Pie(HDC__* p0, int p1, int p2, int p3, int p4, int p5, int p6, int p7, int p8);
+    public static unsafe partial int Pie(HDC__* hdc, int left, int top, int right, int bottom, int xr1, int yr1, int xr2, int yr2);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int Arc(HDC__* p0, int p1, int p2, int p3, int p4, int p5, int p6, int p7, int p8);
+    public static unsafe partial int Arc(HDC__* hdc, int left, int top, int right, int bottom, int xr1, int yr1, int xr2, int yr2);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int Polygon(HDC__* p0, tagPOINT* p1, int p2);
+    public static unsafe partial int Polygon(HDC__* hdc, tagPOINT* apt, int cpt);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int Polyline(HDC__* p0, tagPOINT* p1, int p2);
+    public static unsafe partial int Polyline(HDC__* hdc, tagPOINT* apt, int cpt);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int Ellipse(HDC__* p0, int p1, int p2, int p3, int p4);
+    public static unsafe partial int Ellipse(HDC__* hdc, int left, int top, int right, int bottom);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int BitBlt(HDC__* p0, int p1, int p2, int p3, int p4, HDC__* p5, int p6, int p7, uint p8);
+    public static unsafe partial int BitBlt(HDC__* hdc, int x, int y, int cx, int cy, HDC__* hdcSrc, int x1, int y1, uint rop);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial void* SelectObject(HDC__* p0, void* p1);
+    public static unsafe partial void* SelectObject(HDC__* hdc, void* h);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial HBITMAP__* CreateCompatibleBitmap(HDC__* p0, int p1, int p2);
+    public static unsafe partial HBITMAP__* CreateCompatibleBitmap(HDC__* hdc, int cx, int cy);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial HDC__* CreateCompatibleDC(HDC__* p0);
+    public static unsafe partial HDC__* CreateCompatibleDC(HDC__* hdc);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial void* GetStockObject(int p0);
+    public static unsafe partial void* GetStockObject(int i);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe HFONT__* CreateFontA(int p0, int p1, int p2, int p3, int p4, uint p5, uint p6, uint p7, uint p8, uint p9, uint p10, uint p11, uint p12, sbyte* p13);
+    public static extern unsafe HFONT__* CreateFontA(int cHeight, int cWidth, int cEscapement, int cOrientation, int cWeight, uint bItalic, uint bUnderline, uint bStrikeOut, uint iCharSet, uint iOutPrecision, uint iClipPrecision, uint iQuality, uint iPitchAndFamily, sbyte* pszFaceName);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrlenA(sbyte* p0);
+    public static extern unsafe int lstrlenA(sbyte* lpString);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int TextOutA(HDC__* p0, int p1, int p2, sbyte* p3, int p4);
+    public static extern unsafe int TextOutA(HDC__* hdc, int x, int y, sbyte* lpString, int c);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint SetTextColor(HDC__* p0, uint p1);
+    public static extern unsafe uint SetTextColor(HDC__* hdc, uint color);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ScreenToClient(HWND__* p0, tagPOINT* p1);
+    public static extern unsafe int ScreenToClient(HWND__* hWnd, tagPOINT* lpPoint);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int GetCursorPos(tagPOINT* p0);
+    public static extern unsafe int GetCursorPos(tagPOINT* lpPoint);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int DefWindowProcA(HWND__* p0, uint p1, uint p2, int p3);
+    public static unsafe partial int DefWindowProcA(HWND__* hWnd, uint Msg, uint wParam, int lParam);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial void PostQuitMessage(int p0);
+    public static partial void PostQuitMessage(int nExitCode);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -130,35 +130,35 @@ internal partial class Module
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static partial void srand(uint p0);
+    public static partial void srand(uint _Seed);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int SetBkMode(HDC__* p0, int p1);
+    public static extern unsafe int SetBkMode(HDC__* hdc, int mode);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial void* LoadImageA(HINSTANCE__* p0, sbyte* p1, uint p2, int p3, int p4, uint p5);
+    public static unsafe partial void* LoadImageA(HINSTANCE__* hInst, sbyte* name, uint type, int cx, int cy, uint fuLoad);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial HDC__* GetDC(HWND__* p0);
+    public static unsafe partial HDC__* GetDC(HWND__* hWnd);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int DispatchMessageA(tagMSG* p0);
+    public static unsafe partial int DispatchMessageA(tagMSG* lpMsg);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial int GetMessageA(tagMSG* p0, HWND__* p1, uint p2, uint p3);
+    public static unsafe partial int GetMessageA(tagMSG* lpMsg, HWND__* hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial HWND__* CreateWindowExA(uint p0, sbyte* p1, sbyte* p2, uint p3, int p4, int p5, int p6, int p7, HWND__* p8, HMENU__* p9, HINSTANCE__* p10, void* p11);
+    public static unsafe partial HWND__* CreateWindowExA(uint dwExStyle, sbyte* lpClassName, sbyte* lpWindowName, uint dwStyle, int X, int Y, int nWidth, int nHeight, HWND__* hWndParent, HMENU__* hMenu, HINSTANCE__* hInstance, void* lpParam);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial ushort RegisterClassA(tagWNDCLASSA* p0);
+    public static unsafe partial ushort RegisterClassA(tagWNDCLASSA* lpWndClass);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]

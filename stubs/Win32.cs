@@ -89,17 +89,17 @@ internal partial class Module
 
     public static partial int rand() => random.Next(32768);
 
-    public static partial void srand(uint p0) => random = new Random((int)p0);
+    public static partial void srand(uint _Seed) => random = new Random((int)_Seed);
 
-    public static partial double sin(double p0) => Math.Sin(p0);
+    public static partial double sin(double _X) => Math.Sin(_X);
 
-    public static partial double cos(double p0) => Math.Cos(p0);
+    public static partial double cos(double _X) => Math.Cos(_X);
 
-    public static partial double tan(double p0) => Math.Tan(p0);
+    public static partial double tan(double _X) => Math.Tan(_X);
 
-    public static partial double fabs(double p0) => Math.Abs(p0);
+    public static partial double fabs(double _X) => Math.Abs(_X);
 
-    public static partial int abs(int p0) => Math.Abs(p0);
+    public static partial int abs(int _X) => Math.Abs(_X);
 
     public static partial uint GetTickCount() => (uint)Environment.TickCount;
 
@@ -123,17 +123,17 @@ internal partial class Module
         return block;
     }
 
-    public static unsafe partial HBRUSH__* CreateSolidBrush(uint p0) => (HBRUSH__*)NewHandle(new SolidBrush(ColorOf(p0)));
+    public static unsafe partial HBRUSH__* CreateSolidBrush(uint color) => (HBRUSH__*)NewHandle(new SolidBrush(ColorOf(color)));
 
-    public static unsafe partial HPEN__* CreatePen(int p0, int p1, uint p2) => (HPEN__*)NewHandle(new Pen(ColorOf(p2), Math.Max(1, p1)));
+    public static unsafe partial HPEN__* CreatePen(int iStyle, int cWidth, uint color) => (HPEN__*)NewHandle(new Pen(ColorOf(color), Math.Max(1, cWidth)));
 
-    public static unsafe partial void* GetStockObject(int p0) => (void*)(p0 == 5 ? 1 : 2);
+    public static unsafe partial void* GetStockObject(int i) => (void*)(i == 5 ? 1 : 2);
 
-    public static unsafe partial HDC__* CreateCompatibleDC(HDC__* p0) => (HDC__*)NewHandle(new Dc { bitmap = (int)CreateCompatibleBitmap(p0, 1, 1) });
+    public static unsafe partial HDC__* CreateCompatibleDC(HDC__* hdc) => (HDC__*)NewHandle(new Dc { bitmap = (int)CreateCompatibleBitmap(hdc, 1, 1) });
 
-    public static unsafe partial HBITMAP__* CreateCompatibleBitmap(HDC__* p0, int p1, int p2)
+    public static unsafe partial HBITMAP__* CreateCompatibleBitmap(HDC__* hdc, int cx, int cy)
     {
-        Bitmap bitmap = new Bitmap(p1, p2, PixelFormat.Format32bppArgb);
+        Bitmap bitmap = new Bitmap(cx, cy, PixelFormat.Format32bppArgb);
         using (Graphics graphics = Graphics.FromImage(bitmap))
         {
             graphics.Clear(Color.Black);
@@ -141,129 +141,129 @@ internal partial class Module
         return (HBITMAP__*)NewHandle(bitmap);
     }
 
-    public static unsafe partial void* SelectObject(HDC__* p0, void* p1)
+    public static unsafe partial void* SelectObject(HDC__* hdc, void* h)
     {
-        Dc dc = HandleObject<Dc>(p0);
+        Dc dc = HandleObject<Dc>(hdc);
         int previous;
-        switch (HandleObject<object>(p1))
+        switch (HandleObject<object>(h))
         {
             case Bitmap _:
                 previous = dc.bitmap;
-                dc.bitmap = (int)p1;
+                dc.bitmap = (int)h;
                 break;
             case Pen _:
                 previous = dc.pen;
-                dc.pen = (int)p1;
+                dc.pen = (int)h;
                 break;
             default:
                 previous = dc.brush;
-                dc.brush = (int)p1;
+                dc.brush = (int)h;
                 break;
         }
         return (void*)previous;
     }
 
-    public static unsafe partial int Rectangle(HDC__* p0, int p1, int p2, int p3, int p4) => Draw(p0, (graphics, pen, brush) =>
+    public static unsafe partial int Rectangle(HDC__* hdc, int left, int top, int right, int bottom) => Draw(hdc, (graphics, pen, brush) =>
     {
-        graphics.FillRectangle(brush, p1, p2, p3 - p1, p4 - p2);
-        graphics.DrawRectangle(pen, p1, p2, p3 - p1 - 1, p4 - p2 - 1);
+        graphics.FillRectangle(brush, left, top, right - left, bottom - top);
+        graphics.DrawRectangle(pen, left, top, right - left - 1, bottom - top - 1);
     });
 
-    public static unsafe partial int Ellipse(HDC__* p0, int p1, int p2, int p3, int p4) => Draw(p0, (graphics, pen, brush) =>
+    public static unsafe partial int Ellipse(HDC__* hdc, int left, int top, int right, int bottom) => Draw(hdc, (graphics, pen, brush) =>
     {
-        graphics.FillEllipse(brush, p1, p2, p3 - p1, p4 - p2);
-        graphics.DrawEllipse(pen, p1, p2, p3 - p1 - 1, p4 - p2 - 1);
+        graphics.FillEllipse(brush, left, top, right - left, bottom - top);
+        graphics.DrawEllipse(pen, left, top, right - left - 1, bottom - top - 1);
     });
 
-    public static unsafe partial int Pie(HDC__* p0, int p1, int p2, int p3, int p4, int p5, int p6, int p7, int p8)
+    public static unsafe partial int Pie(HDC__* hdc, int left, int top, int right, int bottom, int xr1, int yr1, int xr2, int yr2)
     {
-        ArcAngles(p1, p2, p3, p4, p5, p6, p7, p8, out float start, out float sweep);
-        return Draw(p0, (graphics, pen, brush) =>
+        ArcAngles(left, top, right, bottom, xr1, yr1, xr2, yr2, out float start, out float sweep);
+        return Draw(hdc, (graphics, pen, brush) =>
         {
-            graphics.FillPie(brush, p1, p2, p3 - p1, p4 - p2, start, sweep);
-            graphics.DrawPie(pen, p1, p2, p3 - p1 - 1, p4 - p2 - 1, start, sweep);
+            graphics.FillPie(brush, left, top, right - left, bottom - top, start, sweep);
+            graphics.DrawPie(pen, left, top, right - left - 1, bottom - top - 1, start, sweep);
         });
     }
 
-    public static unsafe partial int Arc(HDC__* p0, int p1, int p2, int p3, int p4, int p5, int p6, int p7, int p8)
+    public static unsafe partial int Arc(HDC__* hdc, int left, int top, int right, int bottom, int xr1, int yr1, int xr2, int yr2)
     {
-        ArcAngles(p1, p2, p3, p4, p5, p6, p7, p8, out float start, out float sweep);
-        return Draw(p0, (graphics, pen, brush) => graphics.DrawArc(pen, p1, p2, p3 - p1 - 1, p4 - p2 - 1, start, sweep));
+        ArcAngles(left, top, right, bottom, xr1, yr1, xr2, yr2, out float start, out float sweep);
+        return Draw(hdc, (graphics, pen, brush) => graphics.DrawArc(pen, left, top, right - left - 1, bottom - top - 1, start, sweep));
     }
 
-    public static unsafe partial int Polygon(HDC__* p0, tagPOINT* p1, int p2)
+    public static unsafe partial int Polygon(HDC__* hdc, tagPOINT* apt, int cpt)
     {
-        Point[] points = Points(p1, p2);
-        return Draw(p0, (graphics, pen, brush) =>
+        Point[] points = Points(apt, cpt);
+        return Draw(hdc, (graphics, pen, brush) =>
         {
             graphics.FillPolygon(brush, points);
             graphics.DrawPolygon(pen, points);
         });
     }
 
-    public static unsafe partial int Polyline(HDC__* p0, tagPOINT* p1, int p2)
+    public static unsafe partial int Polyline(HDC__* hdc, tagPOINT* apt, int cpt)
     {
-        Point[] points = Points(p1, p2);
-        return Draw(p0, (graphics, pen, brush) => graphics.DrawLines(pen, points));
+        Point[] points = Points(apt, cpt);
+        return Draw(hdc, (graphics, pen, brush) => graphics.DrawLines(pen, points));
     }
 
-    public static unsafe partial int MoveToEx(HDC__* p0, int p1, int p2, tagPOINT* p3)
+    public static unsafe partial int MoveToEx(HDC__* hdc, int x, int y, tagPOINT* lppt)
     {
-        Dc dc = HandleObject<Dc>(p0);
-        if (p3 != null)
+        Dc dc = HandleObject<Dc>(hdc);
+        if (lppt != null)
         {
-            *p3 = new tagPOINT { x = dc.position.X, y = dc.position.Y };
+            *lppt = new tagPOINT { x = dc.position.X, y = dc.position.Y };
         }
-        dc.position = new Point(p1, p2);
+        dc.position = new Point(x, y);
         return 1;
     }
 
-    public static unsafe partial int LineTo(HDC__* p0, int p1, int p2)
+    public static unsafe partial int LineTo(HDC__* hdc, int x, int y)
     {
-        Dc dc = HandleObject<Dc>(p0);
+        Dc dc = HandleObject<Dc>(hdc);
         Point from = dc.position;
-        dc.position = new Point(p1, p2);
-        return Draw(p0, (graphics, pen, brush) => graphics.DrawLine(pen, from, dc.position));
+        dc.position = new Point(x, y);
+        return Draw(hdc, (graphics, pen, brush) => graphics.DrawLine(pen, from, dc.position));
     }
 
     // SRCCOPY 0xCC0020, SRCPAINT 0xEE0086 (OR), SRCAND 0x8800C6 (AND).
-    public static unsafe partial int BitBlt(HDC__* p0, int p1, int p2, int p3, int p4, HDC__* p5, int p6, int p7, uint p8)
+    public static unsafe partial int BitBlt(HDC__* hdc, int x, int y, int cx, int cy, HDC__* hdcSrc, int x1, int y1, uint rop)
     {
-        Bitmap target = SelectedBitmap(p0), source = SelectedBitmap(p5);
-        int left = Math.Max(0, Math.Max(-p1, -p6)), top = Math.Max(0, Math.Max(-p2, -p7));
-        int width = Math.Min(p3, Math.Min(target.Width - p1, source.Width - p6)) - left;
-        int height = Math.Min(p4, Math.Min(target.Height - p2, source.Height - p7)) - top;
+        Bitmap target = SelectedBitmap(hdc), source = SelectedBitmap(hdcSrc);
+        int left = Math.Max(0, Math.Max(-x, -x1)), top = Math.Max(0, Math.Max(-y, -y1));
+        int width = Math.Min(cx, Math.Min(target.Width - x, source.Width - x1)) - left;
+        int height = Math.Min(cy, Math.Min(target.Height - y, source.Height - y1)) - top;
         if (width <= 0 || height <= 0)
         {
             return 1;
         }
-        BitmapData to = target.LockBits(new System.Drawing.Rectangle(p1 + left, p2 + top, width, height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-        BitmapData from = source.LockBits(new System.Drawing.Rectangle(p6 + left, p7 + top, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        for (int y = 0; y < height; y++)
+        BitmapData to = target.LockBits(new System.Drawing.Rectangle(x + left, y + top, width, height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+        BitmapData from = source.LockBits(new System.Drawing.Rectangle(x1 + left, y1 + top, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        for (int row = 0; row < height; row++)
         {
-            uint* pixel = (uint*)(to.Scan0 + y * to.Stride);
-            uint* sourcePixel = (uint*)(from.Scan0 + y * from.Stride);
-            for (int x = 0; x < width; x++)
+            uint* pixel = (uint*)(to.Scan0 + row * to.Stride);
+            uint* sourcePixel = (uint*)(from.Scan0 + row * from.Stride);
+            for (int column = 0; column < width; column++)
             {
-                pixel[x] = p8 == 0xEE0086 ? pixel[x] | sourcePixel[x] : p8 == 0x8800C6 ? pixel[x] & sourcePixel[x] : sourcePixel[x];
+                pixel[column] = rop == 0xEE0086 ? pixel[column] | sourcePixel[column] : rop == 0x8800C6 ? pixel[column] & sourcePixel[column] : sourcePixel[column];
             }
         }
         source.UnlockBits(from);
         target.UnlockBits(to);
-        HandleObject<Dc>(p0).window?.Invalidate();
+        HandleObject<Dc>(hdc).window?.Invalidate();
         return 1;
     }
 
     // LR_LOADFROMFILE (0x10): a bitmap file, a relative name found beside the program.
-    public static unsafe partial void* LoadImageA(HINSTANCE__* p0, sbyte* p1, uint p2, int p3, int p4, uint p5)
+    public static unsafe partial void* LoadImageA(HINSTANCE__* hInst, sbyte* name, uint type, int cx, int cy, uint fuLoad)
     {
-        if ((p5 & 0x10) == 0)
+        if ((fuLoad & 0x10) == 0)
         {
             return null;
         }
         try
         {
-            using (Image image = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, new string(p1))))
+            using (Image image = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, new string(name))))
             {
                 Bitmap bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
                 using (Graphics graphics = Graphics.FromImage(bitmap))
@@ -279,61 +279,61 @@ internal partial class Module
         }
     }
 
-    public static unsafe partial ushort RegisterClassA(tagWNDCLASSA* p0)
+    public static unsafe partial ushort RegisterClassA(tagWNDCLASSA* lpWndClass)
     {
-        classes[new string(p0->lpszClassName)] = (IntPtr)p0->lpfnWndProc;
+        classes[new string(lpWndClass->lpszClassName)] = (IntPtr)lpWndClass->lpfnWndProc;
         return 1;
     }
 
     // The form's client area is the window's DC bitmap; drawing on that DC repaints the form.
-    public static unsafe partial HWND__* CreateWindowExA(uint p0, sbyte* p1, sbyte* p2, uint p3, int p4, int p5, int p6, int p7, HWND__* p8, HMENU__* p9, HINSTANCE__* p10, void* p11)
+    public static unsafe partial HWND__* CreateWindowExA(uint dwExStyle, sbyte* lpClassName, sbyte* lpWindowName, uint dwStyle, int X, int Y, int nWidth, int nHeight, HWND__* hWndParent, HMENU__* hMenu, HINSTANCE__* hInstance, void* lpParam)
     {
-        int bitmap = (int)CreateCompatibleBitmap(null, p6, p7);
-        Form form = new Form { Text = new string(p2), ClientSize = new Size(p6, p7), BackgroundImage = HandleObject<Bitmap>((void*)bitmap) };
+        int bitmap = (int)CreateCompatibleBitmap(null, nWidth, nHeight);
+        Form form = new Form { Text = new string(lpWindowName), ClientSize = new Size(nWidth, nHeight), BackgroundImage = HandleObject<Bitmap>((void*)bitmap) };
         int dc = (int)NewHandle(new Dc { bitmap = bitmap, window = form });
-        int hwnd = (int)NewHandle(new Window { dc = dc, proc = (void*)classes[new string(p1)] });
+        int hwnd = (int)NewHandle(new Window { dc = dc, proc = (void*)classes[new string(lpClassName)] });
         windows.Add(hwnd);
         form.FormClosed += (sender, e) => messages.Enqueue(new tagMSG { hwnd = (HWND__*)hwnd, message = 2 });
         form.Show();
         return (HWND__*)hwnd;
     }
 
-    public static unsafe partial HDC__* GetDC(HWND__* p0) => (HDC__*)HandleObject<Window>(p0).dc;
+    public static unsafe partial HDC__* GetDC(HWND__* hWnd) => (HDC__*)HandleObject<Window>(hWnd).dc;
 
     // WM_PAINT (15) comes whenever the queue is empty and a window is invalid; WM_QUIT (0x12) ends.
-    public static unsafe partial int GetMessageA(tagMSG* p0, HWND__* p1, uint p2, uint p3)
+    public static unsafe partial int GetMessageA(tagMSG* lpMsg, HWND__* hWnd, uint wMsgFilterMin, uint wMsgFilterMax)
     {
         while (true)
         {
             Application.DoEvents();
             if (messages.Count > 0)
             {
-                *p0 = messages.Dequeue();
-                return p0->message == 0x12 ? 0 : 1;
+                *lpMsg = messages.Dequeue();
+                return lpMsg->message == 0x12 ? 0 : 1;
             }
             Thread.Sleep(1);
             int invalid = windows.Find(hwnd => HandleObject<Window>((void*)hwnd).invalid);
             if (invalid != 0)
             {
-                *p0 = new tagMSG { hwnd = (HWND__*)invalid, message = 15 };
+                *lpMsg = new tagMSG { hwnd = (HWND__*)invalid, message = 15 };
                 return 1;
             }
         }
     }
 
-    public static unsafe partial int DispatchMessageA(tagMSG* p0)
+    public static unsafe partial int DispatchMessageA(tagMSG* lpMsg)
     {
-        return ((delegate*<HWND__*, uint, uint, int, int>)HandleObject<Window>(p0->hwnd).proc)(p0->hwnd, p0->message, p0->wParam, p0->lParam);
+        return ((delegate*<HWND__*, uint, uint, int, int>)HandleObject<Window>(lpMsg->hwnd).proc)(lpMsg->hwnd, lpMsg->message, lpMsg->wParam, lpMsg->lParam);
     }
 
-    public static unsafe partial int DefWindowProcA(HWND__* p0, uint p1, uint p2, int p3)
+    public static unsafe partial int DefWindowProcA(HWND__* hWnd, uint Msg, uint wParam, int lParam)
     {
-        if (p1 == 15)
+        if (Msg == 15)
         {
-            HandleObject<Window>(p0).invalid = false;
+            HandleObject<Window>(hWnd).invalid = false;
         }
         return 0;
     }
 
-    public static partial void PostQuitMessage(int p0) => messages.Enqueue(new tagMSG { message = 0x12, wParam = (uint)p0 });
+    public static partial void PostQuitMessage(int nExitCode) => messages.Enqueue(new tagMSG { message = 0x12, wParam = (uint)nExitCode });
 }
