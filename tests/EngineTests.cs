@@ -75,7 +75,7 @@ public unsafe class EngineTests
     }
 
     [Fact]
-    public void CreateUnitsFromPreset_PlacesUnitsThroughEm_StepByStep()
+    public void CreateUnitsFromPreset_PlacesUnitsFromTheTemplate_StepByStep()
     {
         Ce_industry* engine = TestSupport.NewEngine();
         nint preset = (nint)engine + 264244 + 3 * 204;
