@@ -172,10 +172,10 @@ internal partial class Module
     [SuppressUnmanagedCodeSecurity]
     public static extern uint _WinMainCRTStartup();
 
-    public static float fabsf(float _X) { float a = (float)Module.fabs((double)_X); return a; }
-    public static float tanf(float _X) { float a = (float)Module.tan((double)_X); return a; }
-    public static float abs(float _X) { float a = Module.fabsf(_X); return a; }
-    public static float tan(float _X) { float a = Module.tanf(_X); return a; }
+    public static float fabsf(float _X) { return (float)Module.fabs(_X); }
+    public static float tanf(float _X) { return (float)Module.tan((double)_X); }
+    public static float abs(float _X) { return Module.fabsf(_X); }
+    public static float tan(float _X) { return Module.tanf(_X); }
 
     public static unsafe void InitMathTables(Ce_industry.Ce_math* math)
     {
@@ -215,7 +215,7 @@ internal partial class Module
         }
         for (int index = 0; index <= 512; index++)
         {
-            *(float*)((nint)math + 7772 + index * 4) = (float)(*(int*)((nint)math + 5720 + index * 4)) / (float)total;
+            *(float*)((nint)math + 7772 + index * 4) = (float)*(int*)((nint)math + 5720 + index * 4) / total;
         }
     }
 
@@ -226,12 +226,10 @@ internal partial class Module
     public static unsafe short CreateBrushGradient(Ce_industry* engine, int count, uint c1, uint c2)
     {
         int first = Module.FindFreeBrush(engine);
-        short result;
         if (count == 1)
         {
             *(int*)((nint)engine + 308 + first * 8) = (int)Module.CreateSolidBrush(c1);
             *(sbyte*)((nint)engine + 308 + first * 8 + 4) = 99;
-            result = (short)first;
         }
         else
         {
@@ -246,9 +244,8 @@ internal partial class Module
                 *(int*)((nint)engine + 308 + (step + first) * 8) = (int)Module.CreateSolidBrush((uint)(byte)(red1 + (red2 - red1) * step / (count - 1)) | (uint)(byte)(green1 + (green2 - green1) * step / (count - 1)) << 8 | (uint)(byte)(blue1 + (blue2 - blue1) * step / (count - 1)) << 16);
                 *(sbyte*)((nint)engine + 308 + (step + first) * 8 + 4) = 99;
             }
-            result = (short)first;
         }
-        return result;
+        return (short)first;
     }
 
     public static unsafe short CreatePenGradient(Ce_industry* engine, int count, int size_1, int size_2, uint c1, uint c2)
@@ -260,12 +257,10 @@ internal partial class Module
         int red2 = (byte)c2;
         int green2 = (byte)((ushort)c2 >> 8);
         int blue2 = (byte)(c2 >> 16);
-        short result;
         if (count == 1)
         {
-            *(int*)((nint)engine + 2636 + first * 8) = (int)Module.CreatePen(0, size_1, (uint)(byte)red1 | (uint)(byte)green1 << 8 | (uint)(byte)blue1 << 16);
+            *(int*)((nint)engine + 2636 + first * 8) = (int)Module.CreatePen(0, size_1, (uint)red1 | (uint)green1 << 8 | (uint)blue1 << 16);
             *(sbyte*)((nint)engine + 2636 + first * 8 + 4) = (sbyte)System.Math.Max(size_1, 1);
-            result = (short)first;
         }
         else
         {
@@ -274,9 +269,8 @@ internal partial class Module
                 *(int*)((nint)engine + 2636 + (step + first) * 8) = (int)Module.CreatePen(0, size_1 + (size_2 - size_1) * step / (count - 1), (uint)(byte)(red1 + (red2 - red1) * step / (count - 1)) | (uint)(byte)(green1 + (green2 - green1) * step / (count - 1)) << 8 | (uint)(byte)(blue1 + (blue2 - blue1) * step / (count - 1)) << 16);
                 *(sbyte*)((nint)engine + 2636 + (step + first) * 8 + 4) = (sbyte)System.Math.Max(size_1 + (size_2 - size_1) * step / count, 1);
             }
-            result = (short)first;
         }
-        return result;
+        return (short)first;
     }
 
     public static unsafe void AdvanceAllLevels(Ce_industry* engine)
@@ -343,9 +337,7 @@ internal partial class Module
 
     public static unsafe short InterpolateByRatio(Ce_industry* engine, short p1, short p2)
     {
-        short result = (short)(int)(p2 - (p2 - p1) * *(float*)((nint)engine + 267068));
-
-        return result;
+        return (short)(int)(p2 - (p2 - p1) * *(float*)((nint)engine + 267068));
     }
 
     public static unsafe void DrawLevels(Ce_industry* engine, HDC__** hdc, int first_level, int finish_level)
@@ -894,7 +886,7 @@ internal partial class Module
         int blue2 = (byte)(c2 >> 16);
         if (count == 1)
         {
-            *(int*)((nint)engine + 2636 + first * 8) = (int)Module.CreatePen(0, size_1, (uint)(byte)red1 | (uint)(byte)green1 << 8 | (uint)(byte)blue1 << 16);
+            *(int*)((nint)engine + 2636 + first * 8) = (int)Module.CreatePen(0, size_1, (uint)red1 | (uint)green1 << 8 | (uint)blue1 << 16);
             *(sbyte*)((nint)engine + 2636 + first * 8 + 4) = (sbyte)System.Math.Max(size_1, 1);
         }
         else
