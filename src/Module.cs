@@ -462,9 +462,9 @@ internal partial class Module
         return first;
     }
 
-    public static unsafe void SelectColorPattern(Ce_industry* engine, HDC__** hdc, short c_p, short c, short mc, short pass)
+    public static unsafe void SelectColorPattern(Ce_industry* engine, HDC__** hdc, short c_paturn, short c, short mc, short pass)
     {
-        nint pattern = (nint)engine + 254988 + c_p * 16;
+        nint pattern = (nint)engine + 254988 + c_paturn * 16;
         if (*(short*)pattern == 0)
         {
             Module.SelectObject(*hdc, Module.GetStockObject(5));
@@ -1135,34 +1135,34 @@ internal partial class Module
         *(sbyte*)((nint)map + 20440 + level) = 0;
     }
 
-    public static unsafe void CopyDirtyRegions(Cj_industry* map, int level, HDC__** putdc, int x1, int y1, int x2, int y2, HDC__** outdc, int x3, int y3)
+    public static unsafe void CopyDirtyRegions(Cj_industry* map, int level, HDC__** @out, int x1, int y1, int x2, int y2, HDC__** @in, int x3, int y3)
     {
         if (*(byte*)((nint)map + 20440 + level) != 0)
         {
-            Module.BitBlt(*putdc, x1, y1, x2 - x1, y2 - y1, *outdc, x3, y3, 13369376);
+            Module.BitBlt(*@out, x1, y1, x2 - x1, y2 - y1, *@in, x3, y3, 13369376);
         }
         else if (Module.BuildDirtyRects(map, level, x1, y1, x2, y2))
         {
             for (int index = 0; index < *(int*)map; index++)
             {
                 nint rect = (nint)map + 4 + index * 16;
-                Module.BitBlt(*putdc, *(int*)rect, *(int*)(rect + 4), *(int*)(rect + 8) - *(int*)rect, *(int*)(rect + 12) - *(int*)(rect + 4), *outdc, *(int*)rect + x3 - x1, *(int*)(rect + 4) + y3 - y1, 13369376);
+                Module.BitBlt(*@out, *(int*)rect, *(int*)(rect + 4), *(int*)(rect + 8) - *(int*)rect, *(int*)(rect + 12) - *(int*)(rect + 4), *@in, *(int*)rect + x3 - x1, *(int*)(rect + 4) + y3 - y1, 13369376);
             }
         }
     }
 
-    public static unsafe void CopyDirtyRegionsBoth(Cj_industry* map, HDC__** putdc, int x1, int y1, int x2, int y2, HDC__** outdc, int x3, int y3)
+    public static unsafe void CopyDirtyRegionsBoth(Cj_industry* map, HDC__** @out, int x1, int y1, int x2, int y2, HDC__** @in, int x3, int y3)
     {
         if (*(byte*)((nint)map + 20440) != 0 || *(byte*)((nint)map + 20441) != 0)
         {
-            Module.BitBlt(*putdc, x1, y1, x2 - x1, y2 - y1, *outdc, x3, y3, 13369376);
+            Module.BitBlt(*@out, x1, y1, x2 - x1, y2 - y1, *@in, x3, y3, 13369376);
         }
         else if (Module.BuildDirtyRectsBoth(map, x1, y1, x2, y2))
         {
             for (int index = 0; index < *(int*)map; index++)
             {
                 nint rect = (nint)map + 4 + index * 16;
-                Module.BitBlt(*putdc, *(int*)rect, *(int*)(rect + 4), *(int*)(rect + 8) - *(int*)rect, *(int*)(rect + 12) - *(int*)(rect + 4), *outdc, *(int*)rect + x3 - x1, *(int*)(rect + 4) + y3 - y1, 13369376);
+                Module.BitBlt(*@out, *(int*)rect, *(int*)(rect + 4), *(int*)(rect + 8) - *(int*)rect, *(int*)(rect + 12) - *(int*)(rect + 4), *@in, *(int*)rect + x3 - x1, *(int*)(rect + 4) + y3 - y1, 13369376);
             }
         }
     }
@@ -1174,9 +1174,9 @@ internal partial class Module
         Module.ClearDirtyLevel(map, *(int*)((nint)map + 16008));
     }
 
-    public static unsafe void CopyCurrentDirtyRegions(Cj_industry* map, HDC__** @out, int x1, int y1, int x2, int y2, HDC__** indc, int x3, int y3)
+    public static unsafe void CopyCurrentDirtyRegions(Cj_industry* map, HDC__** @out, int x1, int y1, int x2, int y2, HDC__** @in, int x3, int y3)
     {
-        Module.CopyDirtyRegions(map, *(int*)((nint)map + 16004), @out, x1, y1, x2, y2, indc, x3, y3);
+        Module.CopyDirtyRegions(map, *(int*)((nint)map + 16004), @out, x1, y1, x2, y2, @in, x3, y3);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
